@@ -83,8 +83,8 @@ namespace TCPoverUDP
             {
                 while (!End)
                 {
-                    // legge max 65531 bytes messi dal 6° in poi
-                    int nread = nts.Read(tcpbuff, 5, 65531);
+                    // legge max 65502 bytes messi dal 6° in poi (un datagramma UDP su IPv4 porta al massimo 65507 bytes)
+                    int nread = nts.Read(tcpbuff, 5, 65502);
                     if (nread == 0)
                         break;
                     Console.WriteLine("ManageTCP: Received {0} bytes of data.", nread);
