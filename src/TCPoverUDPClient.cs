@@ -27,8 +27,9 @@ namespace TCPoverUDP
         public void Stop()
         {
             End = true;
-            if (tcpreceiver != null)
-                tcpreceiver.Stop();
+            lock (this)
+                if (tcpreceiver != null)
+                    tcpreceiver.Stop();
             myListener.Stop();
         }
 
@@ -42,7 +43,9 @@ namespace TCPoverUDP
                 {
                     TcpClient tcpclient = myListener.AcceptTcpClient();
                     Console.WriteLine("TCPoverUDPClient.ManageListen: new TCP connection.");
-                    tcpreceiver = new TCPReceiver(tcpclient, UDPDest);
+                    // il receiver parte nel ctor: Stop attende che sia assegnato per chiuderlo
+                    lock (this)
+                        tcpreceiver = new TCPReceiver(tcpclient, UDPDest);
                     tcpreceiver.managetcp.Join();
                 }
             }
