@@ -132,8 +132,10 @@ namespace TCPoverUDP
                 if (seq == 0)
                 {
                     TCPReceiver tcpr = new TCPReceiver(TCPDest, rem, this);
-                    if (tcpr.Connect())
-                        ht[rem] = tcpr;
+                    // se la connessione tcp non riesce non risponde: il client ripeterà il pkt
+                    if (!tcpr.Connect())
+                        return null;
+                    ht[rem] = tcpr;
                     return tcpr;
                 }
             }

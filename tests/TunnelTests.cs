@@ -185,6 +185,15 @@ namespace TCPoverUDP.Tests
             peer.Connect(IPAddress.Loopback, Server());
             peer.Client.ReceiveTimeout = 2500;
 
+            // destinazione chiusa: il primo pacchetto non riceve l'ACK, e la sua ripetizione passa quando la destinazione c'è
+            var ep = (IPEndPoint)dest.LocalEndpoint;
+            dest.Stop();
+            peer.Send(Packet(2, 0, "ab"));
+            Assert.Throws<SocketException>(() => Receive(peer));
+            dest = new TcpListener(ep);
+            dest.Start();
+            stops.Add(dest.Stop);
+
             // datagramma corto e primo pacchetto con seq diversa da 0: ignorati
             peer.Send(new byte[] { 2, 0, 0, 0 });
             peer.Send(Packet(2, 1, "zz"));
