@@ -12,7 +12,7 @@ namespace TCPoverUDP
         public TcpClient tcpclient;
         public UdpClient udpclient;
         Thread manageudp;
-        Hashtable ht = new Hashtable();
+        Hashtable ht = Hashtable.Synchronized(new Hashtable());
         public string LogLabel = "";
         int seq_number_rx = 0;
         TCPReceiver tcpreceiver;
