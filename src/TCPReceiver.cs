@@ -103,6 +103,7 @@ namespace TCPoverUDP
             // spedisce il FIN e attende l'ack
             if (!FINreceived)
                 FINWaitACK(5);
+            tcpclient.Close();
             udpreceiver.RemoveTCPReceiver(UDPDest);
         }
         bool FINWaitACK(int s)
