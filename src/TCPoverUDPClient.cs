@@ -49,8 +49,9 @@ namespace TCPoverUDP
                     tcpreceiver.managetcp.Join();
                 }
             }
-            catch
+            catch (Exception e)
             {
+                Console.WriteLine("ManageListen: " + e.Message);
             }
         }
     }
