@@ -16,7 +16,7 @@ namespace TCPoverUDP
         int seq_number_rx = 0;
         protected byte[] tcpbuff = new byte[65536];
         int ntcpbuff;
-        protected byte[] ackbuff = new byte[5];
+        protected byte[] ackbuff = new byte[UDPReceiver.UDPTHLength];
         bool FINreceived;
         AutoResetEvent EventACK = new AutoResetEvent(false);
         public string LogLabel = "";
@@ -84,7 +84,7 @@ namespace TCPoverUDP
                 while (!End)
                 {
                     // legge max 65502 bytes messi dal 6° in poi (un datagramma UDP su IPv4 porta al massimo 65507 bytes)
-                    int nread = nts.Read(tcpbuff, 5, 65502);
+                    int nread = nts.Read(tcpbuff, UDPReceiver.UDPTHLength, 65502);
                     if (nread == 0)
                         break;
                     Console.WriteLine("ManageTCP: Received {0} bytes of data.", nread);
@@ -166,7 +166,7 @@ namespace TCPoverUDP
             if (seq == seq_number_rx)
             {
                 seq_number_rx++;
-                nts.Write(data, 5, data.Length - 5);
+                nts.Write(data, UDPReceiver.UDPTHLength, data.Length - UDPReceiver.UDPTHLength);
             }
             if (seq > seq_number_rx)
                 tcpclient.Close();
@@ -177,15 +177,15 @@ namespace TCPoverUDP
             Console.WriteLine(DateTime.Now.ToString("G") + " SendACK: Sent ACK Seq=" + seq + ".");
             ackbuff[0] = (byte)UDPReceiver.PckType.ACK;
             BitConverter.GetBytes(seq).CopyTo(ackbuff, 1);
-            udpreceiver.SendData(UDPDest, this, ackbuff, 5);
+            udpreceiver.SendData(UDPDest, this, ackbuff, UDPReceiver.UDPTHLength);
         }
         
         public void SendData(UDPReceiver.PckType type)
         {
-            Console.WriteLine(DateTime.Now.ToString("G") + " SendData: Sent " + (ntcpbuff + 5) + " bytes of UDP data type " + type + " Seq: " + seq_number_tx + ".");
+            Console.WriteLine(DateTime.Now.ToString("G") + " SendData: Sent " + (ntcpbuff + UDPReceiver.UDPTHLength) + " bytes of UDP data type " + type + " Seq: " + seq_number_tx + ".");
             tcpbuff[0] = (byte)type;
             BitConverter.GetBytes(seq_number_tx).CopyTo(tcpbuff, 1);
-            udpreceiver.SendData(UDPDest, this, tcpbuff, ntcpbuff + 5);
+            udpreceiver.SendData(UDPDest, this, tcpbuff, ntcpbuff + UDPReceiver.UDPTHLength);
         }
     }
 }
